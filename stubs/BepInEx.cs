@@ -16,33 +16,24 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name) = (GUID, Name);
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) => this.DependencyGUID = DependencyGUID;
-
-        public string DependencyGUID { get; }
+        // The loader here takes the host's order of loading as it is.
+        public BepInDependency(string DependencyGUID)
+        {
+        }
     }
 
     public sealed class PluginInfo
     {
-        internal PluginInfo(BaseUnityPlugin instance, string location)
-        {
-            Instance = instance;
-            Location = location;
-        }
+        internal PluginInfo(BaseUnityPlugin instance, string location) => (Instance, Location) = (instance, location);
 
         public BaseUnityPlugin Instance { get; }
         public string Location { get; }
@@ -95,8 +86,14 @@ namespace BepInEx.Configuration
     public sealed class ConfigFile
     {
         private readonly List<ConfigEntryBase> _entries = new();
+        // The file as the user left it, read before the first Bind writes it anew.
+        private readonly IniParser.Model.IniData? _stored;
 
-        public ConfigFile(string configPath) => ConfigFilePath = Path.GetFullPath(configPath);
+        public ConfigFile(string configPath)
+        {
+            ConfigFilePath = Path.GetFullPath(configPath);
+            _stored = File.Exists(ConfigFilePath) ? Read() : null;
+        }
 
         public string ConfigFilePath { get; }
 
@@ -107,7 +104,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var entry = new ConfigEntry<T>(section, key, configDescription) { Value = defaultValue };
-            if (File.Exists(ConfigFilePath) && Read()[section][key] is { } text)
+            if (_stored?[section]?[key] is { } text)
             {
                 entry.SetSerializedValue(text);
             }
@@ -156,11 +153,8 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase? acceptableValues = null)
-        {
-            Description = description;
-            AcceptableValues = acceptableValues;
-        }
+        public ConfigDescription(string description, AcceptableValueBase? acceptableValues = null) =>
+            (Description, AcceptableValues) = (description, acceptableValues);
 
         public string Description { get; }
         public AcceptableValueBase? AcceptableValues { get; }
@@ -176,11 +170,7 @@ namespace BepInEx.Configuration
         private readonly T _minValue;
         private readonly T _maxValue;
 
-        public AcceptableValueRange(T minValue, T maxValue)
-        {
-            _minValue = minValue;
-            _maxValue = maxValue;
-        }
+        public AcceptableValueRange(T minValue, T maxValue) => (_minValue, _maxValue) = (minValue, maxValue);
 
         public override object Clamp(object value) =>
             _minValue.CompareTo(value) > 0 ? _minValue : _maxValue.CompareTo(value) < 0 ? _maxValue : value;
@@ -188,12 +178,8 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(string section, string key, ConfigDescription description)
-        {
-            Section = section;
-            Key = key;
-            Description = description;
-        }
+        protected ConfigEntryBase(string section, string key, ConfigDescription description) =>
+            (Section, Key, Description) = (section, key, description);
 
         public string Section { get; }
         public string Key { get; }

@@ -13,12 +13,7 @@ namespace UnityEngine
     {
         public float x, y, z;
 
-        public Vector3(float x, float y, float z)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-        }
+        public Vector3(float x, float y, float z) => (this.x, this.y, this.z) = (x, y, z);
 
         public static Vector3 zero => new(0f, 0f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
@@ -36,13 +31,7 @@ namespace UnityEngine
     {
         public float x, y, z, w;
 
-        public Quaternion(float x, float y, float z, float w)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-            this.w = w;
-        }
+        public Quaternion(float x, float y, float z, float w) => (this.x, this.y, this.z, this.w) = (x, y, z, w);
 
         public static Quaternion identity => new(0f, 0f, 0f, 1f);
 
@@ -69,9 +58,6 @@ namespace UnityEngine
                          new Quaternion(-rotation.x, -rotation.y, -rotation.z, rotation.w);
             return new Vector3(turned.x, turned.y, turned.z);
         }
-
-        public override string ToString() =>
-            string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     public static class Mathf
@@ -170,15 +156,11 @@ namespace UnityEngine
 
     public sealed class Coroutine
     {
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            Owner = owner;
-            Routine = routine;
-        }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) => (Owner, Routine) = (owner, routine);
 
-        internal MonoBehaviour Owner { get; }
-        internal IEnumerator Routine { get; }
-        internal float ResumeAt { get; set; }
+        internal readonly MonoBehaviour Owner;
+        internal readonly IEnumerator Routine;
+        internal float ResumeAt;
     }
 
     public class MonoBehaviour : Behaviour
@@ -213,8 +195,8 @@ namespace UnityEngine
 
     public sealed class WaitForSeconds
     {
+        internal readonly float Seconds;
         public WaitForSeconds(float seconds) => Seconds = seconds;
-        internal float Seconds { get; }
     }
 
     public static class Time

@@ -184,7 +184,7 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() => instance = this;
 }
 
-public class MessageHud : MonoBehaviour
+public class MessageHud
 {
     public enum MessageType
     {
@@ -227,7 +227,7 @@ public class Localization
 {
     public static Localization? m_instance;
 
-    private readonly Dictionary<string, string> m_translations = new();
+    public Dictionary<string, string> m_translations = new();
     private string m_language = "";
 
     public static Localization instance
