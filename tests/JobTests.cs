@@ -71,9 +71,12 @@ public sealed class JobTests : IDisposable
 
         Teleport();
 
+        // Three horses take the three middle places of the ring, the middle one straight behind.
+        var straightBehind = 0;
         foreach (var horse in new[] { scene.Ridden, scene.Following, byName })
         {
             var offset = horse.transform.position - ExampleScene.Destination;
+            straightBehind += Math.Abs(offset.z) < 0.01f ? 1 : 0;
             Assert.Equal(2.5f, (float)Math.Sqrt(offset.x * offset.x + offset.z * offset.z), 3);
             // The player faces +x, so behind is -x.
             Assert.True(offset.x < -1f, $"{horse.name} at {horse.transform.position}");
@@ -84,6 +87,7 @@ public sealed class JobTests : IDisposable
             Assert.Equal(horse.transform.rotation, zdo.GetRotation());
         }
 
+        Assert.Equal(1, straightBehind);
         Assert.False(scene.Player.IsRiding());
         Assert.Equal(before, Array.ConvertAll(stayers, character => character.transform.position));
         Assert.DoesNotContain("Waypoint teleport:", _console.ToString());
