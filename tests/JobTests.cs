@@ -251,7 +251,10 @@ public sealed class JobTests : IDisposable
         var scene = ExampleScene.Build();
         var alone = new GameObject("BepInEx_Manager");
         alone.AddComponent<Plugin>();
-        Assert.Contains("Could not find Waypoints' shrine code", _console.ToString());
+        // Then a plugin listed under Waypoints' GUID whose assembly holds no shrine class.
+        Chainloader.PluginInfos["RustyMods.Waypoints"] = Chainloader.PluginInfos[Plugin.PluginGUID];
+        alone.AddComponent<Plugin>();
+        Assert.Equal(3, _console.ToString().Split("Could not find Waypoints' shrine code").Length);
         Assert.DoesNotContain(Plugin.PluginGUID, Harmony.GetPatchInfo(s_teleport)?.Owners ?? Enumerable.Empty<string>());
         UnityEngine.Object.Destroy(alone);
 
