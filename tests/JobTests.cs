@@ -290,6 +290,11 @@ public sealed class JobTests : IDisposable
         var before = scene.Following.transform.position;
 
         UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsOfType<Plugin>().Single().gameObject);
+        // With the watcher gone, an edit of the .cfg is no longer seen.
+        s_configChanged.SetValue(null, false);
+        File.AppendAllText(s_configPath, "\n");
+        Thread.Sleep(300);
+        Assert.False((bool)s_configChanged.GetValue(null)!);
         Teleport();
 
         Assert.All(s_patched, method => Assert.DoesNotContain(Plugin.PluginGUID, Harmony.GetPatchInfo(method)!.Owners));
