@@ -83,10 +83,10 @@ public sealed class ExampleScene
     }
 
     // As BepInEx does: each plugin is added to the one manager object, dependencies first.
-    public static Plugin LoadPlugins()
+    public static void LoadPlugins()
     {
         var manager = new GameObject("BepInEx_Manager");
         manager.AddComponent<WaypointsPlugin>();
-        return manager.AddComponent<Plugin>();
+        manager.AddComponent<Plugin>();
     }
 }

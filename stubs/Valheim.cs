@@ -112,7 +112,10 @@ public class ZNetView : MonoBehaviour
 
     public ZDO GetZDO() => m_zdo!;
     public bool IsValid() => m_zdo is not null;
-    public void ClaimOwnership() => m_zdo!.m_owner = ZDO.LocalSession;
+    // This one peer owns every object already.
+    public void ClaimOwnership()
+    {
+    }
 
     private void Awake() => s_views.Add(this);
     private void OnDestroy() => s_views.Remove(this);
@@ -122,12 +125,10 @@ public record struct ZDOID(long UserID, uint ID);
 
 public class ZDO
 {
-    internal const long LocalSession = 1;
     private static uint s_nextId;
     private readonly Dictionary<int, object> _values = new();
 
-    public ZDOID m_uid = new(LocalSession, ++s_nextId);
-    public long m_owner;
+    public ZDOID m_uid = new(1, ++s_nextId);
     public int m_prefab;
     public Vector3 m_position;
     public Quaternion m_rotation = Quaternion.identity;
@@ -188,7 +189,6 @@ public class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2,
     }
 }
