@@ -25,7 +25,7 @@ public sealed class Plugin : BaseUnityPlugin
     public const string OdinHorseGUID = "Raelaziel.OdinHorse";
 
     internal static Plugin Instance = null!;
-    internal static new ManualLogSource Log = null!;
+    internal static ManualLogSource Log = null!;
 
     internal static ConfigEntry<bool> Enabled = null!;
     internal static ConfigEntry<float> MaxDistance = null!;
@@ -42,7 +42,7 @@ public sealed class Plugin : BaseUnityPlugin
     private void Awake()
     {
         Instance = this;
-        Log = base.Logger;
+        Log = Logger;
 
         BindConfig();
 
