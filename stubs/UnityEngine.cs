@@ -135,7 +135,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; } = null!;
         public Transform transform => gameObject.transform;
-        public T? GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
     public sealed class Transform : Component
@@ -150,10 +149,6 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
     public sealed class Coroutine
     {
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) => (Owner, Routine) = (owner, routine);
@@ -163,7 +158,7 @@ namespace UnityEngine
         internal float ResumeAt;
     }
 
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal static readonly List<Coroutine> s_coroutines = new();
 

@@ -139,8 +139,6 @@ public class ZDO
     public void Set(int hash, string value) => _values[hash] = value;
     public bool GetBool(int hash, bool defaultValue = false) => _values.TryGetValue(hash, out var value) ? (bool)value : defaultValue;
     public string GetString(int hash, string defaultValue = "") => _values.TryGetValue(hash, out var value) ? (string)value : defaultValue;
-    public Vector3 GetPosition() => m_position;
-    public Quaternion GetRotation() => m_rotation;
     public void SetPosition(Vector3 position) => m_position = position;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
 }

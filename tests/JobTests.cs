@@ -79,12 +79,12 @@ public sealed class JobTests : IDisposable
             straightBehind += Math.Abs(offset.z) < 0.01f ? 1 : 0;
             Assert.Equal(2.5f, (float)Math.Sqrt(offset.x * offset.x + offset.z * offset.z), 3);
             // The player faces +x, so behind is -x.
-            Assert.True(offset.x < -1f, $"{horse.name} at {horse.transform.position}");
+            Assert.True(offset.x < -1f, $"{horse.gameObject.name} at {horse.transform.position}");
             Assert.Equal(scene.Player.transform.rotation, horse.transform.rotation);
             var zdo = horse.m_nview.GetZDO();
-            Assert.Equal(horse.transform.position.x, zdo.GetPosition().x);
-            Assert.Equal(horse.transform.position.z, zdo.GetPosition().z);
-            Assert.Equal(horse.transform.rotation, zdo.GetRotation());
+            Assert.Equal(horse.transform.position.x, zdo.m_position.x);
+            Assert.Equal(horse.transform.position.z, zdo.m_position.z);
+            Assert.Equal(horse.transform.rotation, zdo.m_rotation);
         }
 
         Assert.Equal(1, straightBehind);
